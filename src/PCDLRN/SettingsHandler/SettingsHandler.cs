@@ -52,10 +52,10 @@ namespace PcdmisSettings
 
                     _pcdmisVersion = pcdmisVersion;
                     _versionYear = Int32.Parse(_pcdmisVersion.Substring(0, 4));
-                    PcdmisSettingsManager.SystemSettingFileName = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Hexagon\PC-DMIS\" + _pcdmisVersion + @"\SystemSettings.json";
-                    PcdmisSettingsManager.UserSettingFileName = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Hexagon\PC-DMIS\" + _pcdmisVersion + @"\UserSettings.json";
-                    PcdmisSettingsManager.DefaultSettingFileName = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Hexagon\PC-DMIS\" + _pcdmisVersion + @"\DefaultSettings.json";
-                    PcdmisSettingsManager.LicenseFileName = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Hexagon\PC-DMIS\" + _pcdmisVersion + @"\License.json";
+                    PcdmisSettingsManager.SystemSettingFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), companyName, applicationName, _pcdmisVersion, "SystemSettings.json");
+                    PcdmisSettingsManager.UserSettingFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), companyName, applicationName, _pcdmisVersion, "UserSettings.json");
+                    PcdmisSettingsManager.DefaultSettingFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), companyName, applicationName, _pcdmisVersion, "DefaultSettings.json");
+                    PcdmisSettingsManager.LicenseFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), companyName, applicationName, _pcdmisVersion, "License.json");
                 }
             }
             catch
