@@ -44,6 +44,13 @@ namespace PcdmisSettings.Tests
             writer.WriteDefaultValuesToJsonFile(file, new List<Setting>(settings));
         }
 
+        void WriteCategoryFiles()
+        {
+            WriteFile(userFile, Make("Option", "Units", "1", "2"));
+            WriteFile(systemFile, Make("Option", "Probes", "/probes"));
+            WriteFile(licenseFile, Make("License", "Seats", "4"));
+        }
+
         // What the file holds on disk, past the cached lists.
         string OnDisk(string file, string key)
         {
@@ -82,9 +89,7 @@ namespace PcdmisSettings.Tests
         public void GetValueReadsTheCategorysFile()
         {
             Start();
-            WriteFile(userFile, Make("Option", "Units", "1", "2"));
-            WriteFile(systemFile, Make("Option", "Probes", "/probes"));
-            WriteFile(licenseFile, Make("License", "Seats", "4"));
+            WriteCategoryFiles();
             string value = null;
 
             Assert.True(handler.GetValue(SettingsHandler.CURRENT_USER, "option", "UNITS", ref value));
@@ -151,9 +156,7 @@ namespace PcdmisSettings.Tests
         public void ReaderReadsEachKindOfFile()
         {
             Start();
-            WriteFile(userFile, Make("Option", "Units", "1", "2"));
-            WriteFile(systemFile, Make("Option", "Probes", "/probes"));
-            WriteFile(licenseFile, Make("License", "Seats", "4"));
+            WriteCategoryFiles();
             WriteFile(otherFile, Make("Other", "Entry", "a", "b"));
             string value = null;
 
