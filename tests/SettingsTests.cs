@@ -237,6 +237,19 @@ namespace PcdmisSettings.Tests
             PcdmisSettingsBase.SaveUpdatedSettings();
             Assert.Empty(reader.ReadAllSettingsFromJsonFile(systemFile));
             Assert.Empty(reader.ReadAllSettingsFromJsonFile(otherFile));
+
+            // An emptied list is what gets saved, not the file it was read from.
+            WriteFile(userFile, Make("Option", "Units", "1"), Make("Option", "Speed", "10"));
+            writer.DeleteSettings(userFile);
+            Assert.False(reader.SettingExists(userFile, "OptionUnits"));
+            writer.UpdateSetting(userFile, Make("Option", "Mode", "1"));
+            PcdmisSettingsBase.SaveUpdatedSettings();
+            Assert.Null(OnDisk(userFile, "OptionUnits"));
+            writer.DeleteSettings(userFile);
+            writer.WriteToJsonFile(userFile, Make("Option", "Speed", "20"));
+            PcdmisSettingsBase.SaveUpdatedSettings();
+            Assert.Null(OnDisk(userFile, "OptionMode"));
+            Assert.Equal("20", OnDisk(userFile, "OptionSpeed"));
         }
 
         [Fact]
@@ -270,6 +283,7 @@ namespace PcdmisSettings.Tests
             writer.UpdateSystemSetting(Make("Option", "Speed", "10"));
             PcdmisSettingsBase.SaveUpdatedSettingsAsync();
             Assert.True(SavedInBackground(systemFile, "OptionSpeed", "10"));
+
         }
     }
 }

@@ -22,7 +22,7 @@ namespace PcdmisSettings
                 string fileName = Path.GetFileName(jsonFileName);
                 if (fileName.Equals(Path.GetFileName(PcdmisSettingsManager.UserSettingFileName)))
                 {
-                    if (userSettingsList == null || userSettingsList.Count == 0)
+                    if (userSettingsList == null)
                     {
                         if (File.Exists(jsonFileName))
                         {
@@ -47,7 +47,7 @@ namespace PcdmisSettings
                 }
                 else if (fileName.Equals(Path.GetFileName(PcdmisSettingsManager.SystemSettingFileName)))
                 {
-                    if (systemSettingsList == null || systemSettingsList.Count == 0)
+                    if (systemSettingsList == null)
                     {
                         if (File.Exists(jsonFileName))
                         {
@@ -109,7 +109,7 @@ namespace PcdmisSettings
             try
             {
                 string jsonFileName = PcdmisSettingsManager.UserSettingFileName;
-                if (userSettingsList == null || userSettingsList.Count == 0)
+                if (userSettingsList == null)
                 {
                     if (File.Exists(jsonFileName))
                     {
@@ -157,7 +157,7 @@ namespace PcdmisSettings
                 string fileName = Path.GetFileName(jsonFileName);
                 if (fileName.Equals(Path.GetFileName(PcdmisSettingsManager.UserSettingFileName)))
                 {
-                    if (userSettingsList == null || userSettingsList.Count == 0)
+                    if (userSettingsList == null)
                     {
                         if (File.Exists(jsonFileName))
                         {
@@ -191,7 +191,7 @@ namespace PcdmisSettings
                 }
                 else if (fileName.Equals(Path.GetFileName(PcdmisSettingsManager.SystemSettingFileName)))
                 {
-                    if (systemSettingsList == null || systemSettingsList.Count == 0)
+                    if (systemSettingsList == null)
                     {
                         if (File.Exists(jsonFileName))
                         {
@@ -273,7 +273,7 @@ namespace PcdmisSettings
             try
             {
                 string jsonFileName = PcdmisSettingsManager.UserSettingFileName;
-                if (userSettingsList == null || userSettingsList.Count == 0)
+                if (userSettingsList == null)
                 {
                     if (File.Exists(jsonFileName))
                     {
@@ -319,7 +319,7 @@ namespace PcdmisSettings
             try
             {
                 string jsonFileName = PcdmisSettingsManager.SystemSettingFileName;
-                if (systemSettingsList == null || systemSettingsList.Count == 0)
+                if (systemSettingsList == null)
                 {
                     if (File.Exists(jsonFileName))
                     {
@@ -416,7 +416,7 @@ namespace PcdmisSettings
                 string fileName = Path.GetFileName(jsonFileName);
                 if (fileName.Equals(Path.GetFileName(PcdmisSettingsManager.UserSettingFileName)))
                 {
-                    if (userSettingsList == null || userSettingsList.Count == 0)
+                    if (userSettingsList == null)
                     {
                         if (File.Exists(jsonFileName))
                         {
@@ -436,7 +436,7 @@ namespace PcdmisSettings
                 }
                 else if (fileName.Equals(Path.GetFileName(PcdmisSettingsManager.SystemSettingFileName)))
                 {
-                    if (systemSettingsList == null || systemSettingsList.Count == 0)
+                    if (systemSettingsList == null)
                     {
                         if (File.Exists(jsonFileName))
                         {
@@ -499,7 +499,7 @@ namespace PcdmisSettings
                 string fileName = Path.GetFileName(jsonFileName);
                 if (fileName.Equals(Path.GetFileName(PcdmisSettingsManager.UserSettingFileName)))
                 {
-                    if (userSettingsList == null || userSettingsList.Count == 0)
+                    if (userSettingsList == null)
                     {
                         if (File.Exists(jsonFileName))
                         {
@@ -519,7 +519,7 @@ namespace PcdmisSettings
                 }
                 else if (fileName.Equals(Path.GetFileName(PcdmisSettingsManager.SystemSettingFileName)))
                 {
-                    if (systemSettingsList == null || systemSettingsList.Count == 0)
+                    if (systemSettingsList == null)
                     {
                         if (File.Exists(jsonFileName))
                         {

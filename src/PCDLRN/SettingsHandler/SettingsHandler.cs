@@ -40,14 +40,10 @@ namespace PcdmisSettings
                     if (_versionYear >= 2022)
                     {
                         SaveUpdatedSettings();
-                        if (userSettingsList != null)
-                            userSettingsList.Clear();
-                        if (systemSettingsList != null)
-                            systemSettingsList.Clear();
-                        if (defaultSettingsList != null)
-                            defaultSettingsList.Clear();
-                        if (licenseSettingsList != null)
-                            licenseSettingsList.Clear();
+                        userSettingsList = null;
+                        systemSettingsList = null;
+                        defaultSettingsList = null;
+                        licenseSettingsList = null;
                     }
 
                     _pcdmisVersion = pcdmisVersion;
@@ -269,7 +265,7 @@ namespace PcdmisSettings
             try
             {
                 string systemFilePath = PcdmisSettingsManager.SystemSettingFileName;
-                if (systemSettingsList == null || systemSettingsList.Count == 0)
+                if (systemSettingsList == null)
                 {
                     if (File.Exists(systemFilePath))
                     {
@@ -319,7 +315,7 @@ namespace PcdmisSettings
             try
             {
                 string systemFilePath = PcdmisSettingsManager.UserSettingFileName;
-                if (userSettingsList == null || userSettingsList.Count == 0)
+                if (userSettingsList == null)
                 {
                     if (File.Exists(systemFilePath))
                     {

@@ -14,7 +14,7 @@ namespace PcdmisSettings
 
                 if (fileOnly.Equals(Path.GetFileName(PcdmisSettingsManager.UserSettingFileName)))
                 {
-                    if ((userSettingsList == null) || (userSettingsList.Count == 0))
+                    if (userSettingsList == null)
                     {
                         if (File.Exists(jsonFileName))
                         {
@@ -38,7 +38,7 @@ namespace PcdmisSettings
                 }
                 else if (fileOnly.Equals(Path.GetFileName(PcdmisSettingsManager.SystemSettingFileName)))
                 {
-                    if ((systemSettingsList == null) || (systemSettingsList.Count == 0))
+                    if (systemSettingsList == null)
                     {
                         if (File.Exists(jsonFileName))
                         {
@@ -92,7 +92,7 @@ namespace PcdmisSettings
             {
                 string jsonFileName = PcdmisSettingsManager.UserSettingFileName;
 
-                if ((userSettingsList == null) || (userSettingsList.Count == 0))
+                if (userSettingsList == null)
                 {
                     if (File.Exists(jsonFileName))
                     {
@@ -128,7 +128,7 @@ namespace PcdmisSettings
             {
                 string jsonFileName = PcdmisSettingsManager.UserSettingFileName;
 
-                if ((userSettingsList == null) || (userSettingsList.Count == 0))
+                if (userSettingsList == null)
                 {
                     if (File.Exists(jsonFileName))
                     {
@@ -190,7 +190,7 @@ namespace PcdmisSettings
             {
                 string jsonFileName = PcdmisSettingsManager.SystemSettingFileName;
 
-                if ((systemSettingsList == null) || (systemSettingsList.Count == 0))
+                if (systemSettingsList == null)
                 {
                     if (File.Exists(jsonFileName))
                     {
@@ -245,7 +245,7 @@ namespace PcdmisSettings
             {
                 string jsonFileName = PcdmisSettingsManager.SystemSettingFileName;
 
-                if ((systemSettingsList == null) || (systemSettingsList.Count == 0))
+                if (systemSettingsList == null)
                 {
                     if (File.Exists(jsonFileName))
                     {
@@ -300,7 +300,7 @@ namespace PcdmisSettings
 
                 if (fileOnly.Equals(Path.GetFileName(PcdmisSettingsManager.UserSettingFileName)))
                 {
-                    if ((userSettingsList == null) || (userSettingsList.Count == 0))
+                    if (userSettingsList == null)
                     {
                         if (File.Exists(jsonFileName))
                         {
@@ -324,7 +324,7 @@ namespace PcdmisSettings
                 }
                 else if (fileOnly.Equals(Path.GetFileName(PcdmisSettingsManager.SystemSettingFileName)))
                 {
-                    if ((systemSettingsList == null) || (systemSettingsList.Count == 0))
+                    if (systemSettingsList == null)
                     {
                         if (File.Exists(jsonFileName))
                         {
