@@ -284,6 +284,20 @@ namespace PcdmisSettings.Tests
             PcdmisSettingsBase.SaveUpdatedSettingsAsync();
             Assert.True(SavedInBackground(systemFile, "OptionSpeed", "10"));
 
+            // A save that fails keeps the changes for the next one.
+            string missing = Path.Combine(Path.GetDirectoryName(userFile), "Missing");
+            PcdmisSettingsManager.UserSettingFileName = Path.Combine(missing, "UserSettings.json");
+            PcdmisSettingsManager.SystemSettingFileName = Path.Combine(missing, "SystemSettings.json");
+            PcdmisSettingsManager.LicenseFileName = Path.Combine(missing, "License.json");
+            writer.UpdateUserSetting(Make("Option", "Units", "2"));
+            writer.UpdateSystemSetting(Make("Option", "Speed", "20"));
+            writer.UpdateLicenseSetting(Make("License", "Seats", "5"));
+            PcdmisSettingsBase.SaveUpdatedSettings();
+            Directory.CreateDirectory(missing);
+            PcdmisSettingsBase.SaveUpdatedSettings();
+            Assert.Equal("2", OnDisk(PcdmisSettingsManager.UserSettingFileName, "OptionUnits"));
+            Assert.Equal("20", OnDisk(PcdmisSettingsManager.SystemSettingFileName, "OptionSpeed"));
+            Assert.Equal("5", OnDisk(PcdmisSettingsManager.LicenseFileName, "LicenseSeats"));
         }
     }
 }

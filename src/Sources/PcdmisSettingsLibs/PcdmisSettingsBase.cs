@@ -59,7 +59,7 @@ namespace PcdmisSettings
                     userSettingslock_.ExitWriteLock();
                 }
             }
-            catch { }
+            catch { userSettingsUpdated = true; }
         }
 
         protected static void SaveSystemSettingsFile()
@@ -83,7 +83,7 @@ namespace PcdmisSettings
                     systemSettingslock_.ExitWriteLock();
                 }
             }
-            catch { }
+            catch { systemSettingsUpdated = true; }
         }
 
         protected static void SaveLicenseFile()
@@ -107,7 +107,7 @@ namespace PcdmisSettings
                     licenseSettingslock_.ExitWriteLock();
                 }
             }
-            catch { }
+            catch { licenseSettingsUpdated = true; }
         }
     }
 }
