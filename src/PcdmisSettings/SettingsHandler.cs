@@ -289,14 +289,14 @@ namespace PcdmisSettings
         {
             try
             {
-                string systemFilePath = PcdmisSettingsManager.DefaultSettingFileName;
+                string defaultFilePath = PcdmisSettingsManager.DefaultSettingFileName;
                 if (defaultSettingsList == null || defaultSettingsList.Count == 0)
                 {
-                    if (File.Exists(systemFilePath))
+                    if (File.Exists(defaultFilePath))
                     {
-                        string systemSettingStr = File.ReadAllText(systemFilePath);
-                        if (systemSettingStr.Length > 0)
-                            defaultSettingsList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Setting>>(systemSettingStr, PcdmisSettingsManager.GetSerializerSettings());
+                        string defaultSettingStr = File.ReadAllText(defaultFilePath);
+                        if (defaultSettingStr.Length > 0)
+                            defaultSettingsList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Setting>>(defaultSettingStr, PcdmisSettingsManager.GetSerializerSettings());
                     }
                     if (defaultSettingsList == null)
                         return null;
@@ -314,14 +314,14 @@ namespace PcdmisSettings
         {
             try
             {
-                string systemFilePath = PcdmisSettingsManager.UserSettingFileName;
+                string userFilePath = PcdmisSettingsManager.UserSettingFileName;
                 if (userSettingsList == null)
                 {
-                    if (File.Exists(systemFilePath))
+                    if (File.Exists(userFilePath))
                     {
-                        string systemSettingStr = File.ReadAllText(systemFilePath);
-                        if (systemSettingStr.Length > 0)
-                            userSettingsList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Setting>>(systemSettingStr, PcdmisSettingsManager.GetSerializerSettings());
+                        string userSettingStr = File.ReadAllText(userFilePath);
+                        if (userSettingStr.Length > 0)
+                            userSettingsList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Setting>>(userSettingStr, PcdmisSettingsManager.GetSerializerSettings());
                     }
                     if (userSettingsList == null)
                         return null;
@@ -339,14 +339,14 @@ namespace PcdmisSettings
         {
             try
             {
-                string systemFilePath = PcdmisSettingsManager.LicenseFileName;
+                string licenseFilePath = PcdmisSettingsManager.LicenseFileName;
                 if (licenseSettingsList == null || licenseSettingsList.Count == 0)
                 {
-                    if (File.Exists(systemFilePath))
+                    if (File.Exists(licenseFilePath))
                     {
-                        string systemSettingStr = File.ReadAllText(systemFilePath);
-                        if (systemSettingStr.Length > 0)
-                            licenseSettingsList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Setting>>(systemSettingStr, PcdmisSettingsManager.GetSerializerSettings());
+                        string licenseSettingStr = File.ReadAllText(licenseFilePath);
+                        if (licenseSettingStr.Length > 0)
+                            licenseSettingsList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Setting>>(licenseSettingStr, PcdmisSettingsManager.GetSerializerSettings());
                     }
                     if (licenseSettingsList == null)
                         return null;
