@@ -58,8 +58,7 @@ namespace PcdmisSettings
             MaxAllowedValue = inputSetting.MaxAllowedValue;
             MinAllowedValue = inputSetting.MinAllowedValue;
            
-            int defautValuesCount = inputSetting.DefaultValues.Length;
-            DefaultValues = new string[defautValuesCount];
+            DefaultValues = new string[inputSetting.DefaultValues.Length];
             for (int i = 0; i < DefaultValues.Length; i++)
             {
                 DefaultValues[i] = inputSetting.DefaultValues[i];

@@ -276,11 +276,7 @@ namespace PcdmisSettings
                     if (systemSettingsList == null)
                         return null;
                 }
-                Setting setting = systemSettingsList.Find(x => x.SearchKey.Equals(searchKey, StringComparison.InvariantCultureIgnoreCase));
-                if (setting != null)
-                    return setting;
-
-                return null;
+                return systemSettingsList.Find(x => x.SearchKey.Equals(searchKey, StringComparison.InvariantCultureIgnoreCase));
             }
             catch { return null; }
         }
@@ -301,11 +297,7 @@ namespace PcdmisSettings
                     if (defaultSettingsList == null)
                         return null;
                 }
-                Setting setting = defaultSettingsList.Find(x => x.SearchKey.Equals(searchKey, StringComparison.InvariantCultureIgnoreCase));
-                if (setting != null)
-                    return setting;
-
-                return null;
+                return defaultSettingsList.Find(x => x.SearchKey.Equals(searchKey, StringComparison.InvariantCultureIgnoreCase));
             }
             catch { return null; }
         }
@@ -326,11 +318,7 @@ namespace PcdmisSettings
                     if (userSettingsList == null)
                         return null;
                 }
-                Setting setting = userSettingsList.Find(x => x.SearchKey.Equals(searchKey, StringComparison.InvariantCultureIgnoreCase));
-                if (setting != null)
-                    return setting;
-
-                return null;
+                return userSettingsList.Find(x => x.SearchKey.Equals(searchKey, StringComparison.InvariantCultureIgnoreCase));
             }
             catch { return null; }
         }
@@ -351,11 +339,7 @@ namespace PcdmisSettings
                     if (licenseSettingsList == null)
                         return null;
                 }
-                Setting setting = licenseSettingsList.Find(x => x.SearchKey.Equals(searchKey, StringComparison.InvariantCultureIgnoreCase));
-                if (setting != null)
-                    return setting;
-
-                return null;
+                return licenseSettingsList.Find(x => x.SearchKey.Equals(searchKey, StringComparison.InvariantCultureIgnoreCase));
             }
             catch { return null; }
         }
